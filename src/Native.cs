@@ -3,7 +3,8 @@ using System.Runtime.InteropServices;
 namespace Sybelor;
 
 // P/Invoke declarations for the files that talk to the OS and to libmpv
-// directly: OpenGL calls, dlopen/dlsym, IOKit registry reads, and sysctl.
+// directly: libmpv's client and render API, OpenGL calls, dlopen/dlsym, IOKit
+// registry reads, and sysctl.
 internal static class Native
 {
     public const string MpvLib = "libmpv";
@@ -23,13 +24,22 @@ internal static class Native
     /// These must match libmpv's render parameter type numbering. mpv reads a RenderParam array
     /// until an entry with Type 0, so every array passed in must end with one.
     /// </summary>
-    public const int RenderApiType = 1;
-    public const int RenderInitParams = 2;
-    public const int RenderFbo = 3;
-    public const int RenderFlipY = 4;
+    public const int RenderParamApiType = 1;
+    public const int RenderParamOpenGlInitParams = 2;
+    public const int RenderParamOpenGlFbo = 3;
+    public const int RenderParamFlipY = 4;
     public const int RenderBlockForTargetTime = 12;
 
-    public const ulong RenderUpdateFrame = 1;
+    public const ulong UpdateFrame = 1;
+
+    // The render API type VideoView asks mpv for.
+    public const string RenderApiOpenGl = "opengl";
+
+    // mpv_format, mpv_event_id and mpv_end_file_reason values from libmpv's client.h.
+    public const int FormatString = 1, FormatFlag = 3, FormatDouble = 5;
+    public const int EventShutdown = 1, EventStartFile = 6, EventEndFile = 7, EventFileLoaded = 8,
+        EventPlaybackRestart = 21, EventPropertyChange = 22;
+    public const int EndFileEof = 0, EndFileError = 4, EndFileRedirect = 5;
 
     [DllImport("/usr/lib/libSystem.dylib", EntryPoint = "dlopen")]
     public static extern IntPtr dlopen([MarshalAs(UnmanagedType.LPUTF8Str)] string path, int mode);
@@ -51,6 +61,44 @@ internal static class Native
 
     [DllImport("/System/Library/Frameworks/OpenGL.framework/OpenGL", EntryPoint = "glReadPixels")]
     public static extern void glReadPixels(int x, int y, int w, int h, uint format, uint type, IntPtr data);
+
+    [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
+    public static extern ulong mpv_client_api_version();
+
+    [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
+    public static extern IntPtr mpv_create();
+
+    [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
+    public static extern int mpv_initialize(IntPtr mpv);
+
+    [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
+    public static extern void mpv_terminate_destroy(IntPtr mpv);
+
+    [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
+    public static extern int mpv_set_property_string(IntPtr mpv,
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string name, [MarshalAs(UnmanagedType.LPUTF8Str)] string value);
+
+    /// <summary>The text must be released with mpv_free.</summary>
+    [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
+    public static extern IntPtr mpv_get_property_string(IntPtr mpv, [MarshalAs(UnmanagedType.LPUTF8Str)] string name);
+
+    [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
+    public static extern void mpv_free(IntPtr data);
+
+    /// <summary>The arguments are UTF-8 strings, and the list must end with a zero entry.</summary>
+    [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
+    public static extern int mpv_command(IntPtr mpv, IntPtr[] args);
+
+    [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
+    public static extern int mpv_observe_property(IntPtr mpv, ulong userData,
+        [MarshalAs(UnmanagedType.LPUTF8Str)] string name, int format);
+
+    /// <summary>Returns a pointer to an mpv_event that stays valid until the next call.</summary>
+    [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
+    public static extern IntPtr mpv_wait_event(IntPtr mpv, double timeout);
+
+    [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
+    public static extern void mpv_wakeup(IntPtr mpv);
 
     [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]
     public static extern int mpv_render_context_create(out IntPtr context, IntPtr mpv, RenderParam[] parameters);

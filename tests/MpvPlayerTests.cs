@@ -1,0 +1,139 @@
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Text.Json.Nodes;
+
+namespace Sybelor.Tests;
+
+public class MpvPlayerTests
+{
+    private readonly ConcurrentQueue<(int Token, string Type, string Data)> events = new();
+
+    // These machines have no display and no sound: null outputs stand in for the Mac's render
+    // context and the Windows panel.
+    private MpvPlayer Player()
+    {
+        var player = new MpvPlayer(0, (tk, type, data) => events.Enqueue((tk, type, data)));
+        Native.mpv_set_property_string(player.Handle, "vo", "null");
+        Native.mpv_set_property_string(player.Handle, "ao", "null");
+        return player;
+    }
+
+    private void WaitFor(string type, string data)
+    {
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (!events.Any(e => e.Type == type && e.Data == data))
+        {
+            Assert.True(DateTime.UtcNow < until, $"no {type} {data}: " + string.Join(' ', events.Select(e => e.Type + ":" + e.Data)));
+            Thread.Sleep(50);
+        }
+    }
+
+    private static string Property(MpvPlayer player, string name)
+    {
+        var text = Native.mpv_get_property_string(player.Handle, name);
+        try { return System.Runtime.InteropServices.Marshal.PtrToStringUTF8(text) ?? ""; }
+        finally { Native.mpv_free(text); }
+    }
+
+    [Fact]
+    public void PlaysToTheEndWithItsTokenTimeAndTracks()
+    {
+        using var player = Player();
+        var playing = new List<bool>();
+        player.PlayingChanged += playing.Add;
+        player.Open(7, Media.Movie(), "", 0, 1080);
+        WaitFor("state", "'playing'");
+        var tracks = JsonNode.Parse(player.TracksJson)!;
+        WaitFor("state", "'ended'");
+
+        Assert.All(events, e => Assert.Equal(7, e.Token));
+        Assert.Contains(events, e => e.Type == "time" && double.Parse(e.Data, CultureInfo.InvariantCulture) >= 1000);
+        Assert.Contains(events, e => e.Type == "tracks" && e.Data == "0");
+        Assert.Equal("mpv", (string?)tracks["engine"]);
+        Assert.Equal(["eng", "ara"], tracks["audio"]!.AsArray().Select(t => (string?)t!["lang"]));
+        Assert.Single(tracks["text"]!.AsArray());
+        Assert.Equal(320, (int?)tracks["video"]!["width"]);
+        Assert.Equal([true, false], playing);
+    }
+
+    [Fact]
+    public void ControlsReachMpv()
+    {
+        using var player = Player();
+        player.Open(1, Media.Movie(), "", 0, 1080);
+        WaitFor("state", "'playing'");
+        player.SetPaused(true);
+        player.SetVolume(140, true);
+        player.SetStretch(true);
+        player.Seek(2000);
+        player.SelectTrack("AUDIO", 2);
+        player.SelectTrack("SUBTITLES", 9);
+        Thread.Sleep(500);
+
+        Assert.Equal("yes", Property(player, "pause"));
+        Assert.Equal(100, double.Parse(Property(player, "volume"), CultureInfo.InvariantCulture));
+        Assert.Equal("yes", Property(player, "mute"));
+        Assert.Equal("no", Property(player, "keepaspect"));
+        Assert.InRange(double.Parse(Property(player, "time-pos"), CultureInfo.InvariantCulture), 1.9, 2.1);
+        var tracks = JsonNode.Parse(player.TracksJson)!;
+        Assert.Equal([false, true], tracks["audio"]!.AsArray().Select(t => (bool)t!["current"]!));
+        Assert.All(tracks["text"]!.AsArray(), t => Assert.False((bool)t!["current"]!));
+    }
+
+    [Fact]
+    public void RecordsTheStreamIntoTheFile()
+    {
+        using var player = Player();
+        var stopped = new List<string>();
+        player.RecordingStopped += stopped.Add;
+        var file = Path.Combine(Media.Folder, "recording.mkv");
+        player.Open(1, Media.Movie(), "", 0, 1080);
+        WaitFor("state", "'playing'");
+        player.StartRecording(file);
+        Thread.Sleep(1000);
+        player.StopRecording();
+        // The windows too wait half a second for the file to close.
+        Thread.Sleep(500);
+
+        Assert.Equal([file], stopped);
+        Assert.True(new FileInfo(file).Length > 0);
+    }
+
+    [Fact]
+    public void PlaysOnlyTheVariantPickedForTheScreen()
+    {
+        using var served = new Served();
+        var media = File.ReadAllText(Media.Hls());
+        served.Text = path => path switch
+        {
+            "/four.m3u8" => Master(360, 540, 720, 1080),
+            "/three.m3u8" => Master(360, 540, 720),
+            _ => path.StartsWith("/hls/v", StringComparison.Ordinal) ? media : null,
+        };
+        using var player = Player();
+        player.Open(1, served.Root + "four.m3u8", "SYBELOR-test", 0, 720);
+        WaitFor("state", "'playing'");
+        player.Open(2, served.Root + "three.m3u8", "SYBELOR-test", 0, 720);
+        WaitFor("state", "'ended'");
+
+        var variants = served.Requests.Where(r => r.Path.EndsWith(".m3u8", StringComparison.Ordinal)).Select(r => r.Path).ToList();
+        var fromFour = variants.TakeWhile(p => p != "/three.m3u8").Distinct();
+        Assert.Equal(["/four.m3u8", "/hls/v720.m3u8"], fromFour);
+        Assert.Contains("/three.m3u8", variants.SkipWhile(p => p != "/three.m3u8").Skip(1));
+        Assert.All(served.Requests, r => Assert.Equal("SYBELOR-test", r.Agent));
+        Assert.Contains(events, e => e.Token == 2 && e.Type == "time");
+    }
+
+    private static string Master(params int[] heights) => "#EXTM3U\n" + string.Concat(heights.Select(h =>
+        $"#EXT-X-STREAM-INF:BANDWIDTH={h * 1000},RESOLUTION={h * 16 / 9}x{h}\nhls/v{h}.m3u8\n"));
+
+    [Fact]
+    public void AStreamThatCannotLoadGivesError()
+    {
+        using var served = new Served();
+        using var player = Player();
+        player.Open(3, served.Root + "missing.mp4", "", 0, 1080);
+        WaitFor("error", "'Stream unavailable'");
+        Assert.All(events, e => Assert.Equal(3, e.Token));
+    }
+}
