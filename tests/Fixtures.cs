@@ -32,7 +32,7 @@ internal static class Media
         var srt = Path.Combine(Folder, "subs.srt");
         File.WriteAllText(srt, "1\n00:00:00,000 --> 00:00:03,000\nHello\n");
         return Make("movie.mkv", "-f lavfi -i testsrc=size=320x240:rate=25:duration=3 -f lavfi -i sine=frequency=440:duration=3 " +
-            "-f lavfi -i sine=frequency=880:duration=3 -i " + srt + " -map 0 -map 1 -map 2 -map 3 -c:v mpeg2video -c:a mp2 -c:s srt " +
+            "-f lavfi -i sine=frequency=880:duration=3 -i " + srt + " -map 0 -map 1 -map 2 -map 3 -c:v mpeg2video -g 5 -c:a mp2 -c:s srt " +
             "-metadata:s:a:0 language=eng -metadata:s:a:1 language=ara -metadata:s:s:0 language=eng OUT");
     }
 

@@ -65,9 +65,9 @@ public class MpvPlayerTests
         player.SetPaused(true);
         player.SetVolume(140, true);
         player.SetStretch(true);
-        player.Seek(2000);
         player.SelectTrack("AUDIO", 2);
         player.SelectTrack("SUBTITLES", 9);
+        player.Seek(2000);
         Thread.Sleep(500);
 
         Assert.Equal("yes", Property(player, "pause"));
