@@ -67,6 +67,9 @@ public class MpvPlayerTests
         player.SetStretch(true);
         player.SelectTrack("AUDIO", 2);
         player.SelectTrack("SUBTITLES", 9);
+        // A track switch makes mpv seek to refresh; a seek given in the same instant may land
+        // on the keyframe after its target.
+        Thread.Sleep(300);
         player.Seek(2000);
         Thread.Sleep(500);
 
