@@ -70,6 +70,8 @@ internal sealed class MpvPlayer : IDisposable
         PositionMs = startMs;
         DurationMs = Bandwidth = 0;
         TracksJson = Empty;
+        // A new stream plays, as AvEngine's does, even if the last one was left paused.
+        SetPaused(false);
         // mpv sends its own name when no agent is given.
         Set("user-agent", userAgent.Length > 0 ? userAgent : "libmpv");
         Set("start", startMs > 0 ? "+" + (startMs / 1000.0).ToString(CultureInfo.InvariantCulture) : "none");
