@@ -123,6 +123,22 @@ public class CasterTests(Televisions tv) : IClassFixture<Televisions>, IDisposab
     }
 
     [Fact]
+    public async Task TheRelayServesAPlaylistsRelativeReferencesUntilStopped()
+    {
+        Media.Hls();
+        using var relay = new StreamRelay();
+        using var http = new HttpClient();
+        var link = relay.Link(upstream.Root + "hls/media.m3u8", "127.0.0.1", "SYBELOR-agent");
+        var segment = (await http.GetStringAsync(link)).Split('\n').First(l => l.EndsWith(".ts", StringComparison.Ordinal));
+        var bytes = await http.GetByteArrayAsync(new Uri(new Uri(link), segment));
+
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Media.Folder, "hls", segment)), bytes);
+        Assert.Contains(upstream.Requests, r => r.Path == "/hls/" + segment && r.Agent == "SYBELOR-agent");
+        relay.Stop();
+        await Assert.ThrowsAsync<HttpRequestException>(() => http.GetStringAsync(link));
+    }
+
+    [Fact]
     public void AnUnknownDeviceIsGone()
     {
         Caster().Play("dlna:http://10.213.0.9/none.xml", "{}");
