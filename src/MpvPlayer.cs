@@ -21,7 +21,8 @@ internal sealed class MpvPlayer : IDisposable
     int token = -1;
     /// <summary>The token of the file mpv is actually playing, which lags behind token until it starts.</summary>
     int playingToken = -1;
-    bool paused, playing, disposed;
+    bool paused, playing;
+    volatile bool disposed;
     long lastTime;
     string? recording;
 
