@@ -171,7 +171,6 @@ internal sealed class MpvPlayer : IDisposable
             {
                 case Native.EventShutdown: return;
                 case Native.EventStartFile: Send(tk, "state", "'buffering'"); break;
-                case Native.EventFileLoaded: ReadTracks(); Send(tk, "tracks", "0"); break;
                 case Native.EventPlaybackRestart:
                     if (tk < 0) break;
                     SetPlaying(true);
@@ -225,6 +224,7 @@ internal sealed class MpvPlayer : IDisposable
             case "duration": DurationMs = Math.Floor(BitConverter.Int64BitsToDouble(Marshal.ReadInt64(value)) * 1000); break;
             case "video-bitrate": Bandwidth = Math.Max(0, BitConverter.Int64BitsToDouble(Marshal.ReadInt64(value))); break;
             case "paused-for-cache": Send(tk, "state", Marshal.ReadInt32(value) != 0 ? "'buffering'" : "'playing'"); break;
+            // Also fires when a file has loaded its tracks.
             case "track-list": ReadTracks(); Send(tk, "tracks", "0"); break;
         }
     }

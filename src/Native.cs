@@ -37,7 +37,7 @@ internal static class Native
 
     // mpv_format, mpv_event_id and mpv_end_file_reason values from libmpv's client.h.
     public const int FormatString = 1, FormatFlag = 3, FormatDouble = 5;
-    public const int EventShutdown = 1, EventStartFile = 6, EventEndFile = 7, EventFileLoaded = 8,
+    public const int EventShutdown = 1, EventStartFile = 6, EventEndFile = 7,
         EventPlaybackRestart = 21, EventPropertyChange = 22;
     public const int EndFileEof = 0, EndFileError = 4, EndFileRedirect = 5;
 
