@@ -36,6 +36,8 @@ internal sealed class MpvPlayer : IDisposable
         if (window != 0) Set("wid", window.ToString(CultureInfo.InvariantCulture));
         else Set("vo", "libmpv");
         Set("hwdec", "auto-safe");
+        // Each file starts from its own tracks, as AvEngine's items do, not from the last one's choice.
+        Set("reset-on-next-file", "aid,sid");
         if (Native.mpv_initialize(Handle) < 0)
         {
             Native.mpv_terminate_destroy(Handle);
@@ -68,6 +70,8 @@ internal sealed class MpvPlayer : IDisposable
     public void Open(int newToken, string url, string userAgent, long startMs, int screenHeight)
     {
         lock (gate) token = newToken;
+        // The running recording ends with its stream, as on Close.
+        EndRecording();
         PositionMs = startMs;
         DurationMs = Bandwidth = 0;
         TracksJson = Empty;
@@ -198,10 +202,10 @@ internal sealed class MpvPlayer : IDisposable
             if (reason == Native.EndFileRedirect)
                 for (var i = 0; i < Marshal.ReadInt32(data, 24); i++) entries[Marshal.ReadInt64(data, 16) + i] = owner;
         }
-        if (reason == Native.EndFileRedirect) return;
-        // The file being recorded has ended, whatever ended it.
+        // A file of an earlier Open ends after the recording of the current one may have started.
+        if (reason == Native.EndFileRedirect || tk < 0) return;
+        // The current file has ended, whatever ended it, and its recording with it.
         EndRecording();
-        if (tk < 0) return;
         if (reason == Native.EndFileEof) { SetPlaying(false); Send(tk, "state", "'ended'"); }
         else if (reason == Native.EndFileError) { SetPlaying(false); Send(tk, "error", "'Stream unavailable'"); }
     }

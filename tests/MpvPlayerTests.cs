@@ -18,10 +18,10 @@ public class MpvPlayerTests
         return player;
     }
 
-    private void WaitFor(string type, string data)
+    private void WaitFor(string type, string data, int? token = null)
     {
         var until = DateTime.UtcNow.AddSeconds(20);
-        while (!events.Any(e => e.Type == type && e.Data == data))
+        while (!events.Any(e => e.Type == type && e.Data == data && (token == null || e.Token == token)))
         {
             Assert.True(DateTime.UtcNow < until, $"no {type} {data}: " + string.Join(' ', events.Select(e => e.Type + ":" + e.Data)));
             Thread.Sleep(50);
@@ -84,6 +84,21 @@ public class MpvPlayerTests
     }
 
     [Fact]
+    public void TheNextStreamStartsFromItsOwnTracks()
+    {
+        using var player = Player();
+        player.Open(1, Media.Movie(), "", 0, 1080);
+        WaitFor("state", "'playing'");
+        var first = player.TracksJson;
+        player.SelectTrack("AUDIO", 2);
+        player.SelectTrack("SUBTITLES", 9);
+        player.Open(2, Media.Movie(), "", 0, 1080);
+        WaitFor("state", "'playing'", 2);
+
+        Assert.Equal(first, player.TracksJson);
+    }
+
+    [Fact]
     public void RecordsTheStreamIntoTheFile()
     {
         using var player = Player();
@@ -125,6 +140,34 @@ public class MpvPlayerTests
         Assert.Contains("/three.m3u8", variants.SkipWhile(p => p != "/three.m3u8").Skip(1));
         Assert.All(served.Requests, r => Assert.Equal("SYBELOR-test", r.Agent));
         Assert.Contains(events, e => e.Token == 2 && e.Type == "time");
+    }
+
+    [Fact]
+    public void ARecordingStartedRightAfterASwitchRecordsTheNewStream()
+    {
+        using var served = new Served();
+        var media = File.ReadAllText(Media.Hls());
+        // The master takes a second to read, so the old stream ends after the recording starts.
+        served.Text = path =>
+        {
+            if (path == "/slow.m3u8") Thread.Sleep(1000);
+            return path == "/slow.m3u8" ? Master(360, 540, 720, 1080) : path.StartsWith("/hls/v", StringComparison.Ordinal) ? media : null;
+        };
+        using var player = Player();
+        var stopped = new List<string>();
+        player.RecordingStopped += stopped.Add;
+        var file = Path.Combine(Media.Folder, "switch.mkv");
+        player.Open(1, Media.Movie(), "", 0, 1080);
+        WaitFor("state", "'playing'");
+        player.Open(2, served.Root + "slow.m3u8", "", 0, 720);
+        player.StartRecording(file);
+        WaitFor("state", "'playing'", 2);
+        Thread.Sleep(1000);
+
+        Assert.Empty(stopped);
+        player.StopRecording();
+        Thread.Sleep(500);
+        Assert.True(new FileInfo(file).Length > 0);
     }
 
     private static string Master(params int[] heights) => "#EXTM3U\n" + string.Concat(heights.Select(h =>
