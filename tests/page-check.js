@@ -73,7 +73,7 @@
   check('cast shown', !$('cast').classList.contains('hidden'), $('cast').className);
   posts_('cast scan', click('castscan'), 'castscan');
   Cast.devices({ list: [{ id: 'dlna:tv', name: 'TV', kind: 'dlna', model: '' }], scanning: false, kinds: 'cast,dlna' });
-  posts_('cast play', click('castplay'), 'castplay', ['dlna:tv', JSON.stringify({ url: url, ua: '', title: 'News', mime: 'video/mp4', live: false, startAt: 0 })]);
+  posts_('cast play', click('castplay'), 'castplay', ['dlna:tv', JSON.stringify({ url: url, ua: '', title: 'News', mime: 'application/x-mpegURL', live: true, startAt: 0 })]);
   Cast.status({ state: 'playing', pos: 100, dur: 600, id: 'dlna:tv', name: 'TV', kind: 'dlna' });
   shows('cast status', 'caststatus', 'playing on TV');
   posts_('cast pause', click('castpause'), 'castcontrol', ['pause', 0]);
@@ -104,6 +104,23 @@
   posts_('external link', function () { document.querySelector('a[href]').click(); }, 'external', ['https://mpv.io/']);
 
   posts_('next stream', function () { App.press(33); }, 'open', [2, url, '', 0, 'News']);
+  $('title').value = 'Sports'; $('address').value = 'http://127.0.0.1/sports.mp4'; $('add').click();
+  Player.play(1);
+  document.querySelector('#list button:last-child').click();
+  D.event(Player.tk, 'state', 'playing', 0, 0, 0, null);
+  shows('remove above the playing', 'now', 'Sports · playing');
+  // The page's own player, as when there is no native one.
+  window.SybelorNative.nativePlayer = false;
+  Player.play(0);
+  posts.length = 0;
+  $('seek').max = 600;
+  set('seek', 30)();
+  set('volume', 40, 'input')();
+  var video = $('video');
+  check('own player', video.currentTime === 30 && video.volume === 0.4 && video.muted && !posts.length,
+    [video.currentTime, video.volume, video.muted, JSON.stringify(posts)].join());
+  Player.close();
+  window.SybelorNative.nativePlayer = true;
   posts_('stop key', function () { App.press(413); }, 'close');
   posts_('close', click('close'), 'close');
   posts_('exit', click('exit'), 'exit');
