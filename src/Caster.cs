@@ -584,6 +584,8 @@ sealed class Caster : IDisposable
                 // show where playback actually stopped.
                 if (pos > 0) lastPos = pos;
                 if (dur > 0) lastDur = dur;
+                // A poll superseded while its calls were out reports nothing.
+                if (run != pollRun || device != current) break;
                 Status(reported, shownPos, shownDur, reported == "error" ? "play" : null);
                 if (reported is "ended" or "error") break;
             }

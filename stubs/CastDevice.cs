@@ -1,8 +1,9 @@
 // Stand-in for a Google Cast device, which cannot be had here. It answers the mDNS query for
 // _googlecast._tcp.local with its name, model, id and port, and serves TLS (with a self-signed
 // certificate made at start) carrying the length-prefixed CastMessage frames Caster writes: it
-// launches the default receiver, loads media (fetching it, as a device would), and answers the
-// media and volume commands with their statuses. Run it only inside a network namespace of its own.
+// launches the default receiver, loads media (fetching it, as a device would, and failing the load
+// when it cannot), and answers the media and volume commands with their statuses, its position
+// running on while it plays. Run it only inside a network namespace of its own.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Security;
@@ -56,14 +57,14 @@ internal sealed class CastDevice : IDisposable
             List<byte> p = [0, 0, 0x84, 0, 0, 0, 0, 3, 0, 0, 0, 0];
             Record(p, "_googlecast._tcp.local", 12, Name(instance));
             Record(p, instance, 16, [.. new[] { "id=" + id, "fn=" + name, "md=Stand-in Cast" }
-                .SelectMany(kv => new[] { (byte)kv.Length }.Concat(Encoding.UTF8.GetBytes(kv)))]);
+                .SelectMany(kv => new[] { (byte)Encoding.UTF8.GetByteCount(kv) }.Concat(Encoding.UTF8.GetBytes(kv)))]);
             Record(p, instance, 33, [0, 0, 0, 0, (byte)(port >> 8), (byte)port, .. Name("stand-in.local")]);
             await mdns.SendAsync([.. p], p.Count, query.RemoteEndPoint);
         }
     }
 
     private static byte[] Name(string dotted) =>
-        [.. dotted.Split('.').SelectMany(l => new[] { (byte)l.Length }.Concat(Encoding.UTF8.GetBytes(l))), 0];
+        [.. dotted.Split('.').SelectMany(l => new[] { (byte)Encoding.UTF8.GetByteCount(l) }.Concat(Encoding.UTF8.GetBytes(l))), 0];
 
     private static void Record(List<byte> p, string owner, int type, byte[] data)
     {
@@ -90,6 +91,10 @@ internal sealed class CastDevice : IDisposable
         var running = false;
         var state = "IDLE";
         double time = 0;
+        var since = DateTime.UtcNow;
+        // The position runs on while playing, from the time it was last set.
+        double Now() => state == "PLAYING" ? time + (DateTime.UtcNow - since).TotalSeconds : time;
+        void Go(string to) => (time, since, state) = (Now(), DateTime.UtcNow, to);
         async Task Send(string ns, string to, JsonObject payload)
         {
             var body = Encode(to, ns, payload.ToJsonString());
@@ -113,7 +118,7 @@ internal sealed class CastDevice : IDisposable
             ["type"] = "MEDIA_STATUS",
             ["status"] = new JsonArray(new JsonObject
             {
-                ["mediaSessionId"] = 1, ["playerState"] = state, ["currentTime"] = time, ["media"] = new JsonObject { ["duration"] = 600 },
+                ["mediaSessionId"] = 1, ["playerState"] = state, ["currentTime"] = Now(), ["media"] = new JsonObject { ["duration"] = 600 },
             }),
         });
         try
@@ -133,23 +138,28 @@ internal sealed class CastDevice : IDisposable
                 {
                     case "PING": await Send(ns, from, new JsonObject { ["type"] = "PONG" }); break;
                     case "LAUNCH": running = (string?)message["appId"] == App; await Receiver(from); break;
-                    case "STOP": running = false; state = "IDLE"; await Receiver(from); break;
+                    case "STOP": running = false; Go("IDLE"); await Receiver(from); break;
                     case "SET_VOLUME": Volume = (double?)message["volume"]?["level"] ?? Volume; await Receiver(from); break;
                     case "LOAD":
                         ContentId = (string?)message["media"]?["contentId"] ?? "";
-                        state = "BUFFERING";
+                        Go("BUFFERING");
                         await Media(from);
-                        // The device plays once it has the media, or fails as a device does.
+                        // The device plays once it has the media, or fails the load as a device does.
                         _ = Task.Run(async () =>
                         {
-                            try { await http.GetByteArrayAsync(ContentId); state = "PLAYING"; }
-                            catch (Exception) { state = "IDLE"; }
+                            try { await http.GetByteArrayAsync(ContentId); Go("PLAYING"); }
+                            catch (Exception)
+                            {
+                                Go("IDLE");
+                                await Send(ns, from, new JsonObject { ["type"] = "LOAD_FAILED", ["requestId"] = (int?)message["requestId"] ?? 0 });
+                                return;
+                            }
                             await Media(from);
                         });
                         break;
-                    case "PLAY": state = "PLAYING"; await Media(from); break;
-                    case "PAUSE": state = "PAUSED"; await Media(from); break;
-                    case "SEEK": time = (double?)message["currentTime"] ?? time; await Media(from); break;
+                    case "PLAY": Go("PLAYING"); await Media(from); break;
+                    case "PAUSE": Go("PAUSED"); await Media(from); break;
+                    case "SEEK": Go(state); time = (double?)message["currentTime"] ?? time; await Media(from); break;
                     case "GET_STATUS" when ns.EndsWith("media", StringComparison.Ordinal): await Media(from); break;
                 }
             }

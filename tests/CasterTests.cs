@@ -13,7 +13,7 @@ public sealed class Televisions : IDisposable
 {
     public static readonly IPAddress Address = IPAddress.Parse("10.213.0.2");
     internal readonly DlnaRenderer Renderer = new(Address, "Living Room TV");
-    internal readonly CastDevice Cast = new(Address, "Kitchen Cast", "cast-1");
+    internal readonly CastDevice Cast = new(Address, "Küche Cast", "cast-1");
 
     public void Dispose()
     {
@@ -69,7 +69,7 @@ public class CasterTests(Televisions tv) : IClassFixture<Televisions>, IDisposab
         Until(() => Sent("devices").Any(d => (bool)d["scanning"]! == false), "the scan did not end");
         var last = Sent("devices").Last();
         Assert.True((bool)Sent("devices").First()["scanning"]!);
-        Assert.Equal(["Kitchen Cast", "Living Room TV"], last["list"]!.AsArray().Select(d => (string)d!["name"]!).Order());
+        Assert.Equal(["Küche Cast", "Living Room TV"], last["list"]!.AsArray().Select(d => (string)d!["name"]!).Order());
         Assert.Equal("cast,dlna", (string?)last["kinds"]);
     }
 
@@ -101,7 +101,7 @@ public class CasterTests(Televisions tv) : IClassFixture<Televisions>, IDisposab
     [Fact]
     public void CastLoadsPlaysAndPauses()
     {
-        Caster().Play(Found("Kitchen Cast"), Movie());
+        Caster().Play(Found("Küche Cast"), Movie());
         Until(() => States.Contains("playing"), "not playing: " + string.Join(' ', States));
         Caster().Control("pause", 0);
         Until(() => States.Contains("paused"), "not paused");
@@ -112,9 +112,19 @@ public class CasterTests(Televisions tv) : IClassFixture<Televisions>, IDisposab
     }
 
     [Fact]
+    public void ACastPlayThatCannotLoadReportsAnError()
+    {
+        var missing = new JsonObject { ["url"] = upstream.Root + "missing.mkv", ["ua"] = "SYBELOR-agent", ["title"] = "News" };
+        Caster().Play(Found("Küche Cast"), missing.ToJsonString());
+        Until(() => States.Contains("error"), "no error: " + string.Join(' ', States));
+
+        Assert.Equal("play", (string?)Sent("status").First(s => (string?)s["state"] == "error")["error"]);
+    }
+
+    [Fact]
     public void StopEndsTheSessionAndReportsDisconnected()
     {
-        Caster().Play(Found("Kitchen Cast"), Movie());
+        Caster().Play(Found("Küche Cast"), Movie());
         Until(() => States.Contains("playing"), "not playing");
         Caster().Disconnect();
         Until(() => tv.Cast.Commands.Contains("STOP"), "no STOP");
