@@ -87,10 +87,15 @@ internal static class Updater
         return path;
     }
 
-    /// <summary>Starts the installer on its own, so it can replace this program once the caller has quit.</summary>
+    /// <summary>
+    /// Starts the installer on its own, so it can replace this program once the caller has quit.
+    /// On Windows it goes through the shell, which shows the prompt for the administrator rights
+    /// an installer asks for.
+    /// </summary>
     public static void Install(string path)
     {
-        if (OperatingSystem.IsMacOS()) Shell.Start("/usr/bin/open", path);
+        if (OperatingSystem.IsWindows()) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
+        else if (OperatingSystem.IsMacOS()) Shell.Start("/usr/bin/open", path);
         else Shell.Start(path);
     }
 }
