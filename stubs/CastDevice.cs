@@ -159,7 +159,7 @@ internal sealed class CastDevice : IDisposable
                         break;
                     case "PLAY": Go("PLAYING"); await Media(from); break;
                     case "PAUSE": Go("PAUSED"); await Media(from); break;
-                    case "SEEK": Go(state); time = (double?)message["currentTime"] ?? time; await Media(from); break;
+                    case "SEEK": (time, since) = ((double?)message["currentTime"] ?? Now(), DateTime.UtcNow); await Media(from); break;
                     case "GET_STATUS" when ns.EndsWith("media", StringComparison.Ordinal): await Media(from); break;
                 }
             }
