@@ -214,6 +214,10 @@ sealed class AvEngine : IDisposable
                 SetPlaying(true);
                 send(tk, "state", "'playing'");
                 break;
+            case AVPlayerTimeControlStatus.Paused:
+                // Paused by the page or by the system alike.
+                SetPlaying(false);
+                break;
         }
     }
 

@@ -448,7 +448,9 @@ sealed class Caster : IDisposable
                     if (state == "disconnected") { current = null; relay.Stop(); }
                     Status(state, pos, dur, err);
                 });
-                await existing.Open(device.Address!, device.Port);
+                // A link that failed to open is never published, so it is closed here.
+                try { await existing.Open(device.Address!, device.Port); }
+                catch (Exception) { existing.Close(); throw; }
                 // link is published only after Open succeeded, so Control never reaches a
                 // half-opened connection.
                 link = existing;

@@ -20,8 +20,8 @@ internal static class HlsPicker
 {
     private const int ManyLevels = 4;
 
-    // Some of these playlists use self-signed TLS.
-    private static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = true, ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator }) { Timeout = TimeSpan.FromSeconds(6) };
+    // A playlist whose certificate fails the check is not read: the original address plays.
+    private static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = true }) { Timeout = TimeSpan.FromSeconds(6) };
 
     /// <summary>A replacement playlist TEXT for AVPlayer (its custom-scheme hook answers with it), or null to play the original.</summary>
     public static async Task<string?> ChooseAsync(string url, string userAgent, int screenHeight)

@@ -159,8 +159,13 @@ internal sealed class MainForm : Form
             {
                 // After a WebView2 process failure, playback is stopped and the page reloaded on
                 // the UI thread. Reloading re-runs the bridge, so the page and player start from a
-                // clean state.
-                BeginInvoke(() => { player?.Close(); web.CoreWebView2?.Reload(); });
+                // clean state. A dead browser process cannot be reloaded, so the app starts anew.
+                BeginInvoke(() =>
+                {
+                    player?.Close();
+                    if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited) Application.Restart();
+                    else web.CoreWebView2?.Reload();
+                });
             }
         };
         web.KeyDown += OnKey;
@@ -296,10 +301,9 @@ internal sealed class MainForm : Form
         // Characters Windows forbids in file names become underscores. An all-blank title falls
         // back to "Recording".
         var safe = string.Concat(title.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim();
-        // The minute in the name keeps separate recordings of one channel apart. Two starts within
-        // the same minute get the same name.
+        // The time in the name, to the second, keeps separate recordings of one channel apart.
         var name = (safe.Length > 0 ? safe : "Recording") + " " +
-                   DateTime.Now.ToString("yyyy-MM-dd HH-mm", System.Globalization.CultureInfo.InvariantCulture) + ".mkv";
+                   DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture) + ".mkv";
         Directory.CreateDirectory(RecordingsFolder);
         var path = Path.Combine(RecordingsFolder, name);
         player.StartRecording(path);

@@ -597,7 +597,7 @@ sealed class MainWindow : NSWindowDelegate, INSWindowDelegate
         // becomes "News_ 9_10" before the stamp is added.
         var invalid = Path.GetInvalidFileNameChars().Concat(new[] { ':', '/' }).ToArray();
         var safe = string.Concat(title.Select(c => invalid.Contains(c) ? '_' : c)).Trim();
-        var stamp = DateTime.Now.ToString("yyyy-MM-dd HH-mm", System.Globalization.CultureInfo.InvariantCulture);
+        var stamp = DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture);
         // A title that is empty after trimming falls back to "Recording".
         var name = (safe.Length > 0 ? safe : "Recording") + " " + stamp + ".mkv";
         Directory.CreateDirectory(RecordingsFolder);
@@ -771,8 +771,8 @@ sealed class MainWindow : NSWindowDelegate, INSWindowDelegate
         try
         {
             // While the mini player is open, its own frame is not remembered; the size from before
-            // it is.
-            var content = window.ContentRectFor(pip ? frameBeforePip : window.Frame);
+            // it is, with the style from before it.
+            var content = pip ? NSWindow.ContentRectFor(frameBeforePip, styleBeforePip) : window.ContentRectFor(window.Frame);
             var maximised = pip ? zoomedBeforePip : window.IsZoomed;
             Directory.CreateDirectory(DataFolder);
             File.WriteAllText(PlacementFile, JsonSerializer.Serialize(new

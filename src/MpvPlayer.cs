@@ -47,6 +47,7 @@ internal sealed class MpvPlayer : IDisposable
         Native.mpv_observe_property(Handle, 0, "duration", Native.FormatDouble);
         Native.mpv_observe_property(Handle, 0, "video-bitrate", Native.FormatDouble);
         Native.mpv_observe_property(Handle, 0, "paused-for-cache", Native.FormatFlag);
+        Native.mpv_observe_property(Handle, 0, "pause", Native.FormatFlag);
         Native.mpv_observe_property(Handle, 0, "track-list", Native.FormatString);
         events = new Thread(ReadEvents) { IsBackground = true, Name = "mpv events" };
         events.Start();
@@ -176,9 +177,10 @@ internal sealed class MpvPlayer : IDisposable
                 case Native.EventShutdown: return;
                 case Native.EventStartFile: Send(tk, "state", "'buffering'"); break;
                 case Native.EventPlaybackRestart:
-                    if (tk < 0) break;
+                    // A seek while paused restarts playback that stays paused.
+                    if (tk < 0 || paused) break;
                     SetPlaying(true);
-                    if (!paused) Send(tk, "state", "'playing'");
+                    Send(tk, "state", "'playing'");
                     break;
                 case Native.EventEndFile: OnEndFile(data); break;
                 case Native.EventPropertyChange: OnProperty(tk, data); break;
@@ -227,6 +229,8 @@ internal sealed class MpvPlayer : IDisposable
                 break;
             case "duration": DurationMs = Math.Floor(BitConverter.Int64BitsToDouble(Marshal.ReadInt64(value)) * 1000); break;
             case "video-bitrate": Bandwidth = Math.Max(0, BitConverter.Int64BitsToDouble(Marshal.ReadInt64(value))); break;
+            // A paused stream is not playing, as AvEngine reports it; a resumed one is again.
+            case "pause": SetPlaying(Marshal.ReadInt32(value) == 0); break;
             case "paused-for-cache": Send(tk, "state", Marshal.ReadInt32(value) != 0 ? "'buffering'" : "'playing'"); break;
             // Also fires when a file has loaded its tracks.
             case "track-list": ReadTracks(); Send(tk, "tracks", "0"); break;

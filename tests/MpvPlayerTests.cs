@@ -1,5 +1,11 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace Sybelor.Tests;
@@ -60,6 +66,8 @@ public class MpvPlayerTests
     public void ControlsReachMpv()
     {
         using var player = Player();
+        var playing = new List<bool>();
+        player.PlayingChanged += playing.Add;
         player.Open(1, Media.Movie(), "", 0, 1080);
         WaitFor("state", "'playing'");
         player.SetPaused(true);
@@ -81,6 +89,10 @@ public class MpvPlayerTests
         var tracks = JsonNode.Parse(player.TracksJson)!;
         Assert.Equal([false, true], tracks["audio"]!.AsArray().Select(t => (bool)t!["current"]!));
         Assert.All(tracks["text"]!.AsArray(), t => Assert.False((bool)t!["current"]!));
+        // Paused is not playing, even after a seek; resumed it plays to the end.
+        player.SetPaused(false);
+        WaitFor("state", "'ended'");
+        Assert.Equal([true, false, true, false], playing);
     }
 
     [Fact]
@@ -168,6 +180,34 @@ public class MpvPlayerTests
         player.StopRecording();
         Thread.Sleep(500);
         Assert.True(new FileInfo(file).Length > 0);
+    }
+
+    [Fact]
+    public async Task AMasterBehindAnUntrustedCertificateIsNotRead()
+    {
+        using var key = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            using var tls = new SslStream(client.GetStream());
+            try
+            {
+                await tls.AuthenticateAsServerAsync(certificate);
+                await tls.ReadAsync(new byte[4096]);
+                var body = Encoding.UTF8.GetBytes(Master(360, 540, 720, 1080));
+                await tls.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                await tls.WriteAsync(body);
+            }
+            catch (Exception) { }
+        });
+
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        Assert.Null(await HlsPicker.ChooseAsync($"https://127.0.0.1:{port}/four.m3u8", "", 720));
+        listener.Stop();
     }
 
     private static string Master(params int[] heights) => "#EXTM3U\n" + string.Concat(heights.Select(h =>
