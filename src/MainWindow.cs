@@ -36,7 +36,7 @@ sealed class MainWindow : NSWindowDelegate, INSWindowDelegate
     /// <summary>
     /// Until the page sends "rect", the video fills the whole stage.
     /// </summary>
-    int[] rect = [0, 0, 1920, 1080];   // page coordinates of the video view, set by rect()
+    int[] rect = [0, 0, StageWidth, StageHeight];   // page coordinates of the video view, set by rect()
     CGRect frameBeforePip;
     NSWindowStyle styleBeforePip;
     Updater.Release? pendingUpdate;

@@ -47,19 +47,19 @@ internal static class Native
     [DllImport("/usr/lib/libSystem.dylib", EntryPoint = "dlsym")]
     public static extern IntPtr dlsym(IntPtr handle, [MarshalAs(UnmanagedType.LPUTF8Str)] string name);
 
-    [DllImport("/System/Library/Frameworks/OpenGL.framework/OpenGL", EntryPoint = "glGetIntegerv")]
+    [DllImport(OpenGl, EntryPoint = "glGetIntegerv")]
     public static extern void glGetIntegerv(uint name, out int value);
 
-    [DllImport("/System/Library/Frameworks/OpenGL.framework/OpenGL", EntryPoint = "glClearColor")]
+    [DllImport(OpenGl, EntryPoint = "glClearColor")]
     public static extern void glClearColor(float r, float g, float b, float a);
 
-    [DllImport("/System/Library/Frameworks/OpenGL.framework/OpenGL", EntryPoint = "glClear")]
+    [DllImport(OpenGl, EntryPoint = "glClear")]
     public static extern void glClear(uint mask);
 
-    [DllImport("/System/Library/Frameworks/OpenGL.framework/OpenGL", EntryPoint = "glViewport")]
+    [DllImport(OpenGl, EntryPoint = "glViewport")]
     public static extern void glViewport(int x, int y, int w, int h);
 
-    [DllImport("/System/Library/Frameworks/OpenGL.framework/OpenGL", EntryPoint = "glReadPixels")]
+    [DllImport(OpenGl, EntryPoint = "glReadPixels")]
     public static extern void glReadPixels(int x, int y, int w, int h, uint format, uint type, IntPtr data);
 
     [DllImport(MpvLib, CallingConvention = CallingConvention.Cdecl)]

@@ -128,7 +128,7 @@ internal sealed class VideoView : NSOpenGLView
         {
             Native.glViewport(0, 0, w, h);
             Native.glClearColor(0, 0, 0, 1);
-            Native.glClear(0x4000);
+            Native.glClear(Native.GlColorBufferBit);
             context.FlushBuffer();
             return;
         }
@@ -141,14 +141,13 @@ internal sealed class VideoView : NSOpenGLView
         var flipHandle = GCHandle.Alloc(flipY, GCHandleType.Pinned);
         try
         {
-            nint rc = renderContext;
             Native.RenderParam[] p =
             [
                 new() { Type = Native.RenderParamOpenGlFbo, Data = targetHandle.AddrOfPinnedObject() },
                 new() { Type = Native.RenderParamFlipY, Data = flipHandle.AddrOfPinnedObject() },
                 default,
             ];
-            Native.mpv_render_context_render(rc, p);
+            Native.mpv_render_context_render(renderContext, p);
         }
         finally
         {
