@@ -12,7 +12,7 @@ namespace Sybelor;
 
 /// <summary>
 /// Picture and sound through AVFoundation, driven over the same contract the
-/// embedded VLC engine serves.
+/// embedded mpv engine serves.
 /// </summary>
 sealed class AvEngine : IDisposable
 {
@@ -21,7 +21,7 @@ sealed class AvEngine : IDisposable
     readonly Action<int, string, string> send;
     AVPlayerItem? item;
     readonly NSObject? timeObserver;
-    readonly IDisposable? rateWatch;
+    readonly IDisposable? timeControlWatch;
     /// <summary>
     /// -1 means no stream; every callback compares the token it captured against this one to drop
     /// events from an earlier Open.
@@ -57,7 +57,7 @@ sealed class AvEngine : IDisposable
             ReadBandwidth();
         });
         // Every wait reason AVPlayer reports is one state: it is loading, whichever it says.
-        rateWatch = player.AddObserver("timeControlStatus", NSKeyValueObservingOptions.New, _ =>
+        timeControlWatch = player.AddObserver("timeControlStatus", NSKeyValueObservingOptions.New, _ =>
             NSApplication.SharedApplication.BeginInvokeOnMainThread(OnTimeControl));
     }
 
@@ -344,7 +344,7 @@ sealed class AvEngine : IDisposable
         // Close drops the item observers first; the player-wide observers go before the player
         // itself.
         Close();
-        rateWatch?.Dispose();
+        timeControlWatch?.Dispose();
         if (timeObserver != null) player.RemoveTimeObserver(timeObserver);
         player.Dispose();
     }

@@ -363,8 +363,7 @@ sealed class Caster : IDisposable
         // first.
         if (current != null && current != device) End(current);
         current = device;
-        Device target = device;
-        _ = Task.Run(() => target.Kind == "cast" ? CastPlay(target, spec) : DlnaPlay(target, spec));
+        _ = Task.Run(() => device.Kind == "cast" ? CastPlay(device, spec) : DlnaPlay(device, spec));
     }
 
     public void Control(string cmd, double value)
@@ -780,7 +779,7 @@ sealed class Caster : IDisposable
                 ["streamType"] = live ? "LIVE" : "BUFFERED",
                 ["metadata"] = metadata,
             };
-            await Send(NsMedia, this.transport, new JsonObject
+            await Send(NsMedia, transport, new JsonObject
             {
                 ["type"] = "LOAD",
                 ["requestId"] = ++requestId,

@@ -110,7 +110,7 @@ internal static class DeviceIdentity
                 uuid = ReadUuid(bytes, o + 8);
                 product = ReadString(bytes, strings, end, bytes[o + 7]);
             }
-            else if (type == 2 && len >= 7 + 1)
+            else if (type == 2 && len >= 8)
             {
                 baseboard = ReadString(bytes, strings, end, bytes[o + 7]);
             }
@@ -133,9 +133,9 @@ internal static class DeviceIdentity
     private static string ReadUuid(byte[] t, int at)
     {
         var s = t.AsSpan(at, 16);
-        bool across = true;
-        for (int i = 1; i < 16; i++) across &= s[i] == s[0];
-        if (across) return ""; // all bytes equal, e.g. all-zero or all-FF
+        bool allSame = true;
+        for (int i = 1; i < 16; i++) allSame &= s[i] == s[0];
+        if (allSame) return ""; // all bytes equal, e.g. all-zero or all-FF
         // The Guid constructor reads the first three fields little-endian, and the string is
         // uppercased to match the PlaceholderUuids entries.
         var g = new System.Guid(s).ToString().ToUpperInvariant();

@@ -628,7 +628,7 @@ sealed class MainWindow : NSWindowDelegate, INSWindowDelegate
         {
             ToggleFullscreen();
             // The key is consumed here so the page does not act on it as well.
-            return null;    // consumed, so the page does not also act on it
+            return null;
         }
         return e;
     }

@@ -30,8 +30,8 @@ internal static class SingleInstance
         {
             // Hashing the folder gives each data folder its own notification name. Twelve hex
             // characters keep 48 bits of the hash.
-            byte[] inputHash = SHA256.HashData(Encoding.UTF8.GetBytes(DataFolder));
-            return Convert.ToHexString(inputHash)[..12].ToLowerInvariant();
+            byte[] folderHash = SHA256.HashData(Encoding.UTF8.GetBytes(DataFolder));
+            return Convert.ToHexString(folderHash)[..12].ToLowerInvariant();
         }
     }
     private static string ShowNotice => "com.sybelor.app.show." + Tag;
