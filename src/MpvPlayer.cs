@@ -284,7 +284,7 @@ internal sealed class MpvPlayer : IDisposable
 
     void Set(string name, string value) => Native.mpv_set_property_string(Handle, name, value);
 
-    string? Get(string name)
+    internal string? Get(string name)
     {
         var text = Native.mpv_get_property_string(Handle, name);
         if (text == 0) return null;

@@ -34,13 +34,6 @@ public class MpvPlayerTests
         }
     }
 
-    private static string Property(MpvPlayer player, string name)
-    {
-        var text = Native.mpv_get_property_string(player.Handle, name);
-        try { return System.Runtime.InteropServices.Marshal.PtrToStringUTF8(text) ?? ""; }
-        finally { Native.mpv_free(text); }
-    }
-
     [Fact]
     public void PlaysToTheEndWithItsTokenTimeAndTracks()
     {
@@ -81,11 +74,11 @@ public class MpvPlayerTests
         player.Seek(2000);
         Thread.Sleep(500);
 
-        Assert.Equal("yes", Property(player, "pause"));
-        Assert.Equal(100, double.Parse(Property(player, "volume"), CultureInfo.InvariantCulture));
-        Assert.Equal("yes", Property(player, "mute"));
-        Assert.Equal("no", Property(player, "keepaspect"));
-        Assert.InRange(double.Parse(Property(player, "time-pos"), CultureInfo.InvariantCulture), 1.9, 2.1);
+        Assert.Equal("yes", player.Get("pause"));
+        Assert.Equal(100, double.Parse(player.Get("volume")!, CultureInfo.InvariantCulture));
+        Assert.Equal("yes", player.Get("mute"));
+        Assert.Equal("no", player.Get("keepaspect"));
+        Assert.InRange(double.Parse(player.Get("time-pos")!, CultureInfo.InvariantCulture), 1.9, 2.1);
         var tracks = JsonNode.Parse(player.TracksJson)!;
         Assert.Equal([false, true], tracks["audio"]!.AsArray().Select(t => (bool)t!["current"]!));
         Assert.All(tracks["text"]!.AsArray(), t => Assert.False((bool)t!["current"]!));
